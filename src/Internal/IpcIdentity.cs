@@ -1,6 +1,7 @@
 /*
  * Turns an application id and the current user name into one hashed name, then builds from it a
- * pipe name on Windows or a socket path under /tmp elsewhere, and a lock file path under local
+ * pipe name on Windows or elsewhere a socket path in the user's own runtime folder
+ * ($XDG_RUNTIME_DIR), or under /tmp where there is none, and a lock file path under local
  * application data.
  */
 using System.Security.Cryptography;
@@ -24,9 +25,10 @@ internal sealed class IpcIdentity
 		// The NUL separator keeps "ab"+"c" and "a"+"bc" from hashing alike; the result is 64
 		// lowercase hex characters.
 		this.Name = CreateName(applicationId, Environment.UserName);
+		// Only the user can create files in the runtime folder, so no other user takes the path first.
 		this.PipeName = OperatingSystem.IsWindows()
 			? $"ixvidor-ipc-{this.Name}"
-			: Path.Combine("/tmp", $"ixvidor-ipc-{this.Name}.sock");
+			: Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR") is { Length: > 0 } runtime ? runtime : "/tmp", $"ixvidor-ipc-{this.Name}.sock");
 		// DoNotVerify returns the path even if the folder does not exist yet; an empty result
 		// falls back to the temp directory.
 		var directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);

@@ -2,7 +2,8 @@
  * Carries activation requests between launches over a named pipe, which is a Unix socket at the
  * identity's path off Windows. The primary listens and accepts one client after another, reading
  * IpcProtocol frames until the client closes; a bad frame or a dropped client ends only that
- * connection. A later launch connects, waiting a few seconds at most, and writes one frame.
+ * connection. A later launch connects, waiting a few seconds at most, only to an endpoint that
+ * its own user created, and writes one frame.
  */
 using System.IO.Pipes;
 using System.Text.Json;
@@ -45,7 +46,7 @@ internal sealed class IpcTransport
 			request.Uri?.OriginalString);
 		try
 		{
-			await using var client = new NamedPipeClientStream(".", this.identity.PipeName, PipeDirection.Out, PipeOptions.Asynchronous);
+			await using var client = new NamedPipeClientStream(".", this.identity.PipeName, PipeDirection.Out, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 			await client.ConnectAsync(ConnectTimeout, cancellationToken).ConfigureAwait(false);
 			await IpcProtocol.WriteAsync(client, envelope, cancellationToken).ConfigureAwait(false);
 		}
