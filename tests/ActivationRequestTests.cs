@@ -1,5 +1,5 @@
 /*
- * Job 1: launch arguments become an ActivationRequest.
+ * Launch arguments become an ActivationRequest.
  */
 namespace Ixvidor.Ipc.Tests;
 

@@ -1,6 +1,6 @@
 /*
- * Jobs 2 to 9 through hosts built as an application builds them, and the host-side rules they
- * rest on: one handler at most, a throwing handler, and how stop errors are reported.
+ * IPC through hosts built as an application builds them, and the host-side rules it rests on:
+ * one handler at most, a throwing handler, and how stop errors are reported.
  */
 using Ixvidor.Ipc.Internal;
 using Microsoft.Extensions.Configuration;

@@ -1,5 +1,5 @@
 /*
- * The frame rules that job 6 rests on, and the listener surviving a bad frame.
+ * The frame rules that forwarding rests on, and the listener surviving a bad frame.
  */
 using System.Buffers.Binary;
 using System.IO.Pipes;
